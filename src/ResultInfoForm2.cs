@@ -1,0 +1,287 @@
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Text;
+using System.Windows.Forms;
+
+namespace lornetec.HisInfoPostNet2
+{
+    /// <summary>
+    /// 错误重复警示界面
+    /// </summary>
+    public class ResultInfoForm2 : BaseForm
+    {
+        /// <summary>
+        /// 用戶点了修改
+        /// </summary>
+        private const int ABOUT_RETURN_NUM = 1;
+
+        /// <summary>
+        /// 用戶点了取消
+        /// </summary>
+        private const int ABOUT_COMMIT_NUM = 2;
+
+        /// <summary>
+        /// 修改触发器
+        /// </summary>
+        private const string ABOUT_RETURN_STR = "about:return";
+
+        /// <summary>
+        /// 取消触发器
+        /// </summary>
+        private const string ABOUT_COMMIT_STR = "about:commit";
+        private WebBrowser webBrowser = null;
+        private Panel panel2;
+        private Button ModifyRecipe;
+        public Button IgnoreRecipe;
+
+        /// <summary>
+        /// 返回 XML
+        /// </summary>
+        public string resultXml = "";
+
+        private System.ComponentModel.IContainer components = null;
+        private int btnClickNum = 0;
+        public ResultInfoForm2(string _resultXml)
+        {
+            // The check is a plain substring match, so "8" must appear exactly in one of these two
+            // spellings; a match at index 0 is ignored because the document cannot start with the
+            // severity tag.
+            bool severity8 = _resultXml.IndexOf("<severity>8</severity>") > 0 ||
+                        _resultXml.IndexOf("<severity><![CDATA[8]]></severity>") > 0;
+            // This form's InitializeComponent never reads the flag; it only sets the client size
+            // and name.
+            this.InitializeComponent(severity8);
+
+            this.resultXml = _resultXml;
+        }
+
+        /// <summary>
+        /// Marking the error as handled keeps script errors in the shown page from raising a dialog
+        /// in front of the doctor.
+        /// </summary>
+        private void Window_Error(object sender, HtmlElementErrorEventArgs e)
+        {
+            // do not show script errors
+            e.Handled = true;
+        }
+
+        /// <summary>
+        /// 加载页面
+        /// </summary>
+        /// <param name="url">页面地址</param>
+        public void setUrl(string url)
+        {
+            // The webBrowser field is never created in this class, so this call has nothing to
+            // navigate unless a subclass or BaseForm assigns it.
+            this.webBrowser.Navigate(url);
+        }
+
+        /// <summary>
+        /// The backing field is never written in this class, so the value stays 0.
+        /// </summary>
+        public int getBtnClickNum
+        {
+            get
+            {
+                return this.btnClickNum;
+            }
+        }
+
+        private void ResultInfoForm_FormClosing(object sender, FormClosingEventArgs e)
+        {
+        }
+
+        private void Form2_KeyPress(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.Escape)
+            {
+                this.Close();
+            }
+        }
+
+        /// <summary>
+        /// Page buttons are wired by matching their markup against the about:return and
+        /// about:commit markers; a page without either marker gets no handlers and can only be
+        /// closed.
+        /// </summary>
+        private void webBrowser_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
+        {
+            WebBrowser objWebBrowser = (WebBrowser)sender;
+            HtmlDocument objDoc = objWebBrowser.Document;
+            if (objDoc != null)
+            {
+
+                HtmlElementCollection elits = objDoc.GetElementsByTagName("input");
+                if (elits != null && elits.Count > 0)
+                {
+                    foreach (HtmlElement elit in elits)
+                    {
+                        String itemHtml = elit.OuterHtml;
+                        // The return marker is tested first, so an input whose markup holds both
+                        // markers counts as modify.
+                        if (itemHtml.Contains(ABOUT_RETURN_STR))
+                        {
+                            elit.Click += new HtmlElementEventHandler(this.ModifyRecipe_Click);
+                        }
+                        else if (itemHtml.Contains(ABOUT_COMMIT_STR))
+                        {
+                            elit.Click += new HtmlElementEventHandler(this.IgnoreRecipe_Click);
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// 重新整理返回的xml报文
+        /// </summary>
+        /// <param name="btn"></param>
+        private void reOrganizeReturnXml(int btn)
+        {
+            if (btn == ABOUT_RETURN_NUM)
+            {
+                // Only an empty CDATA btnStatus is rewritten; if the element has any other form,
+                // the XML leaves here without a button status.
+                this.resultXml = this.resultXml.Replace("<btnStatus><![CDATA[]]></btnStatus>", "\n<btnStatus>1</btnStatus>");
+            }
+            else if (btn == ABOUT_COMMIT_NUM)
+            {
+                this.resultXml = this.resultXml.Replace("<btnStatus><![CDATA[]]></btnStatus>", "\n<btnStatus>2</btnStatus>");
+            }
+            
+            bool severity8 = this.resultXml.IndexOf("<severity>8</severity>") > 0 ||
+                   this.resultXml.IndexOf("<severity><![CDATA[8]]></severity>") > 0;
+            // The extra info block is added only when the doctor chose modify on a severity-8
+            // result; ignore leaves the message as is apart from btnStatus.
+            if (btn == ABOUT_RETURN_NUM && severity8)
+            {
+                //返回一个需要的xml报文，提示医生点了修改处方，停止在处方录入界面
+                String userReturnMsg = "<info>\n<drug_no>dll</drug_no>\n<drug_Id>dll</drug_Id>\n<presNO>dll</presNO>\n<eventNo>dll</eventNo>\n<drugName>用户返回修改</drugName>\n<message>用户点击了修改处方</message>\n<advice>停止在处方录入界面。</advice>\n<source>用户操作</source>\n<severity>8</severity>\n<messageId>0</messageId>\n<type>用户操作</type>\n<analysisType></analysisType>\n<rt>0</rt>\n<analysisResultType></analysisResultType>\n<status />\n</info>";
+
+                int location = this.resultXml.IndexOf("<root>");
+                int locationMsg = this.resultXml.IndexOf("<message>");
+                int locationInfos = this.resultXml.IndexOf("<infos>");
+
+                StringBuilder startStrBuilder = new StringBuilder();
+                StringBuilder endStrBuilder = new StringBuilder();
+                // The insertion point ends up after the innermost of root, message and infos that
+                // exists, because each later check overwrites it; if none exist it stays 0 and the
+                // wrapper tags are built around the whole text.
+                int insertLocation = 0;
+
+                String startStr = null;
+                String endStr = null;
+                if (location < 0)
+                {
+                    startStr = "<root>";
+                    endStr = "</root>";
+                    startStrBuilder.Append(startStr);
+                    endStrBuilder.Append(endStr);
+                }
+                else
+                {
+                    startStr = "<root>";
+                    insertLocation = location + startStr.Length;
+                }
+                // Each missing level adds its open tag here and its close tag at the end, so the
+                // appended closers come out in root, message, infos order, the reverse of correct
+                // nesting when more than one is missing.
+                if (locationMsg < 0)
+                {
+                    startStr = "<message>";
+                    endStr = "</message>";
+                    startStrBuilder.Append(startStr);
+                    endStrBuilder.Append(endStr);
+                }
+                else
+                {
+                    startStr = "<message>";
+                    insertLocation = locationMsg + startStr.Length;
+                }
+
+                if (locationInfos < 0)
+                {
+                    startStr = "<infos>";
+                    endStr = "</infos>";
+                    startStrBuilder.Append(startStr);
+                    endStrBuilder.Append(endStr);
+                }
+                else
+                {
+                    startStr = "<infos>";
+                    insertLocation = locationInfos + startStr.Length;
+                }                
+
+                startStrBuilder.Append(userReturnMsg);
+
+                this.resultXml = this.resultXml.Insert(insertLocation, startStrBuilder.ToString());
+                // The closing tags go at the very end of the document, after any existing closing
+                // tags.
+                this.resultXml = this.resultXml.Insert(this.resultXml.Length, endStrBuilder.ToString());
+            }
+        }
+
+        private void ResultInfoForm_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            if (e.CloseReason == CloseReason.UserClosing)
+            {
+                // Closing with the window button or Esc counts as ignore (status 2) and returns
+                // Cancel, so the caller can tell it apart from the OK of the page buttons.
+                this.resultXml = this.resultXml.Replace("<btnStatus><![CDATA[]]></btnStatus>", "\n<btnStatus>2</btnStatus>");
+                this.DialogResult = DialogResult.Cancel;
+            }
+        }
+
+        private void ResultInfoForm_Load(object sender, EventArgs e)
+        {
+        }
+
+        /// <summary>
+        /// 修改处方
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        private void ModifyRecipe_Click(object sender, EventArgs e)
+        {
+            this.reOrganizeReturnXml(ABOUT_RETURN_NUM);
+            // The caller tells the choice apart only by the rewritten resultXml, because both
+            // buttons return OK.
+            this.DialogResult = DialogResult.OK;  //把消息发给调用它的是form1 
+
+        }
+
+        /// <summary>
+        /// 确认重复
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        private void IgnoreRecipe_Click(object sender, EventArgs e)
+        {
+            this.reOrganizeReturnXml(ABOUT_COMMIT_NUM);
+            this.DialogResult = DialogResult.OK;  //把消息发给调用它的是form1 
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent(bool severity8)
+        {
+            this.SuspendLayout();
+            // 
+            // ClientSize
+            // 
+            this.ClientSize = new System.Drawing.Size(284, 261);
+            this.Name = "ResultInfoForm2";
+            this.ResumeLayout(false);
+
+        }
+
+    }
+}
