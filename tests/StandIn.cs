@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Windows.Forms;
+using ServerStandIn;
+
+/// <summary>
+/// Starts the stand-in servers once for all tests, on free ports, and answers the dialogs a call opens.
+/// </summary>
+public static class StandIn
+{
+    private static readonly Lazy<string> engine = new Lazy<string>(() =>
+    {
+        int port = FreePort();
+        EngineStandIn.Start(port);
+        return "http://127.0.0.1:" + port + "/hlyy/engine";
+    });
+
+    public static string EngineUrl { get { return engine.Value; } }
+
+    public const string HlyyAddr = "http://localhost:1/hlyy";
+
+    public static int FreePort()
+    {
+        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    public static string Request(string name)
+    {
+        return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), Encoding.UTF8);
+    }
+
+    /// <summary>
+    /// Runs call; when it opens a dialog, answer gets it. Returns what call returned; opened tells
+    /// which dialog was answered, null when none was.
+    /// </summary>
+    public static string Answering(Action<Form> answer, Func<string> call, out Form opened)
+    {
+        Form dialog = null;
+        Timer timer = new Timer { Interval = 200 };
+        timer.Tick += (sender, e) =>
+        {
+            dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible);
+            if (dialog != null)
+            {
+                timer.Stop();
+                answer(dialog);
+            }
+        };
+        timer.Start();
+        try
+        {
+            return call();
+        }
+        finally
+        {
+            timer.Dispose();
+            opened = dialog;
+        }
+    }
+
+    public static void Click(Form dialog, string button)
+    {
+        ((Button)dialog.Controls.Find(button, true)[0]).PerformClick();
+    }
+}
