@@ -26,10 +26,6 @@ namespace lornetec.HisInfoPostNet2
         private bool connStatus = false;
         private Socket clientSocket = null;
         private string socketIp = "127.0.0.1";
-        /// <summary>
-        /// Login connects to this stored port, not to the port argument, so 30099 is used until a
-        /// connect stores another.
-        /// </summary>
         private int socketPort = 30099;
 
         public string client_id = "1";
@@ -41,8 +37,7 @@ namespace lornetec.HisInfoPostNet2
             {
                 try
                 {
-                    // Only the host comes from the caller; the port parameter is not passed.
-                    this.socketConn(serviceIp, socketPort);
+                    this.socketConn(serviceIp, port);
                 }
                 catch (Exception ex)
                 {
