@@ -35,10 +35,17 @@ public static class Program
                     }
                     Application.Run(Application.OpenForms[0]);
                     break;
+                case "loginClient":
+                    SocketInterface socket = new SocketInterface();
+                    Console.WriteLine(socket.loginClient(args[1], int.Parse(args[2]), args[3], args[4], args[5], args[6], args[7], args[8]));
+                    Console.ReadLine();
+                    Console.WriteLine(socket.loginOutClient());
+                    break;
                 default:
                     Console.WriteLine("usage: postXml <engineUrl> <request.xml> [hlyyAddr]");
                     Console.WriteLine("       postMultipleXml <engineUrl> <request.xml> <hlyyAddr>");
                     Console.WriteLine("       openInstructionById <hlyyAddr> <hisDrugId> [zoneId]");
+                    Console.WriteLine("       loginClient <ip> <port> <hospitalCode> <deptId> <inpatientArea> <groupId> <docId> <docName>");
                     break;
             }
         }

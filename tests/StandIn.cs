@@ -21,6 +21,15 @@ public static class StandIn
 
     public static string EngineUrl { get { return engine.Value; } }
 
+    private static readonly Lazy<int> review = new Lazy<int>(() =>
+    {
+        int port = FreePort();
+        ReviewServerStandIn.Start(port);
+        return port;
+    });
+
+    public static int ReviewPort { get { return review.Value; } }
+
     public const string HlyyAddr = "http://localhost:1/hlyy";
 
     public static int FreePort()
