@@ -49,8 +49,7 @@ namespace lornetec.HisInfoPostNet2
             // severity tag.
             bool severity8 = _resultXml.IndexOf("<severity>8</severity>") > 0 ||
                         _resultXml.IndexOf("<severity><![CDATA[8]]></severity>") > 0;
-            // This form's InitializeComponent never reads the flag; it only sets the client size
-            // and name.
+            // The flag disables the ignore button.
             this.InitializeComponent(severity8);
 
             this.resultXml = _resultXml;
@@ -72,8 +71,6 @@ namespace lornetec.HisInfoPostNet2
         /// <param name="url">页面地址</param>
         public void setUrl(string url)
         {
-            // The webBrowser field is never created in this class, so this call has nothing to
-            // navigate unless a subclass or BaseForm assigns it.
             this.webBrowser.Navigate(url);
         }
 
@@ -273,12 +270,71 @@ namespace lornetec.HisInfoPostNet2
 
         private void InitializeComponent(bool severity8)
         {
+            this.panel2 = new System.Windows.Forms.Panel();
+            this.IgnoreRecipe = new System.Windows.Forms.Button();
+            this.ModifyRecipe = new System.Windows.Forms.Button();
+            this.webBrowser = new System.Windows.Forms.WebBrowser();
+            this.panel2.SuspendLayout();
             this.SuspendLayout();
+            // 
+            // panel2
+            // 
+            this.panel2.BackColor = System.Drawing.SystemColors.ButtonHighlight;
+            this.panel2.Controls.Add(this.IgnoreRecipe);
+            this.panel2.Controls.Add(this.ModifyRecipe);
+            this.panel2.Controls.Add(this.webBrowser);
+            this.panel2.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.panel2.Location = new System.Drawing.Point(0, 0);
+            this.panel2.Name = "panel2";
+            this.panel2.Size = new System.Drawing.Size(689, 475);
+            this.panel2.TabIndex = 2;
+            // 
+            // IgnoreRecipe
+            // 
+            this.IgnoreRecipe.Location = new System.Drawing.Point(404, 435);
+            this.IgnoreRecipe.Name = "IgnoreRecipe";
+            this.IgnoreRecipe.Size = new System.Drawing.Size(97, 33);
+            this.IgnoreRecipe.TabIndex = 1;
+            this.IgnoreRecipe.Text = "忽略处方";
+            this.IgnoreRecipe.UseVisualStyleBackColor = true;
+            this.IgnoreRecipe.Click += new System.EventHandler(this.IgnoreRecipe_Click);
+            if (severity8)
+            {
+                this.IgnoreRecipe.Enabled = false;
+            }
+            // 
+            // ModifyRecipe
+            // 
+            this.ModifyRecipe.Location = new System.Drawing.Point(202, 436);
+            this.ModifyRecipe.Name = "ModifyRecipe";
+            this.ModifyRecipe.Size = new System.Drawing.Size(105, 33);
+            this.ModifyRecipe.TabIndex = 1;
+            this.ModifyRecipe.Text = "修改处方";
+            this.ModifyRecipe.UseVisualStyleBackColor = true;
+            this.ModifyRecipe.Click += new System.EventHandler(this.ModifyRecipe_Click);
+            // 
+            // webBrowser
+            // 
+            this.webBrowser.Location = new System.Drawing.Point(0, 0);
+            this.webBrowser.MinimumSize = new System.Drawing.Size(20, 20);
+            this.webBrowser.Name = "webBrowser";
+            this.webBrowser.ScriptErrorsSuppressed = true;
+            this.webBrowser.Size = new System.Drawing.Size(688, 441);
+            this.webBrowser.TabIndex = 0;
+            this.webBrowser.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(this.webBrowser_DocumentCompleted);
             // 
             // ClientSize
             // 
-            this.ClientSize = new System.Drawing.Size(284, 261);
+            this.ClientSize = new System.Drawing.Size(689, 475);
+            this.Controls.Add(this.panel2);
+            this.KeyPreview = true;
             this.Name = "ResultInfoForm2";
+            this.Text = "用药警示信息";
+            this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.Form2_KeyPress);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.ResultInfoForm_FormClosing);
+            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.ResultInfoForm_FormClosed);
+            this.Load += new System.EventHandler(this.ResultInfoForm_Load);
+            this.panel2.ResumeLayout(false);
             this.ResumeLayout(false);
 
         }
