@@ -127,6 +127,7 @@ namespace lornetec.HisInfoPostNet2
             this.KeyPreview = true;
             this.Name = "InstructionForm";
             this.Text = "说明书查看";
+            this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.Form2_KeyPress);
             this.Load += new System.EventHandler(this.InstructionForm_Load);
             this.panel1.ResumeLayout(false);
             this.ResumeLayout(false);

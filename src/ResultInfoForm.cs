@@ -194,6 +194,7 @@ namespace lornetec.HisInfoPostNet2 {
             base.KeyPreview = true;
             base.Name = "ResultInfoForm";
             this.Text = "用药警示信息";
+            base.KeyDown += this.Form2_KeyPress;
             base.FormClosing += this.ResultInfoForm_FormClosing;
             base.FormClosed += this.ResultInfoForm_FormClosed;
             base.Load += new System.EventHandler(this.ResultInfoForm_Load);
