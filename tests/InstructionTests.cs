@@ -11,6 +11,7 @@ public class InstructionTests
     [Fact]
     public void OpensInstructionWindowTitledWithItsUrl()
     {
+        StandIn.FinalizeOldBrowsers();
         EngineHttpInterface engine = new EngineHttpInterface();
         engine.openInstructionById("http://localhost:1/hlyy", "D01");
         engine.openInstructionByIdzoneId("http://localhost:1/hlyy", "D02", "Z9");

@@ -52,6 +52,7 @@ public static class StandIn
     /// </summary>
     public static string Answering(Action<Form> answer, Func<string> call, out Form opened)
     {
+        FinalizeOldBrowsers();
         Form dialog = null;
         Timer timer = new Timer { Interval = 200 };
         timer.Tick += (sender, e) =>
@@ -73,6 +74,17 @@ public static class StandIn
             timer.Dispose();
             opened = dialog;
         }
+    }
+
+    /// <summary>
+    /// Under Mono a WebBrowser finalized on the finalizer thread turns off the page engine of the
+    /// whole process, so a dialog being built at that moment fails in Navigate. Finalizing the
+    /// earlier tests' dialogs first keeps that from happening during a call.
+    /// </summary>
+    public static void FinalizeOldBrowsers()
+    {
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
     }
 
     public static void Click(Form dialog, string button)
