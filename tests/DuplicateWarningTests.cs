@@ -7,10 +7,14 @@ public class DuplicateWarningTests
 {
     private static string Show(string answer, System.Action<ResultInfoForm2> respond)
     {
-        ResultInfoForm2 form = new ResultInfoForm2(answer);
-        form.setUrl("http://localhost:1/hlyy/returnInfo_v2.jsp");
         Form opened;
-        return StandIn.Answering(dialog => respond((ResultInfoForm2)dialog), () => { form.ShowDialog(); return form.resultXml; }, out opened);
+        return StandIn.Answering(dialog => respond((ResultInfoForm2)dialog), () =>
+        {
+            ResultInfoForm2 form = new ResultInfoForm2(answer);
+            form.setUrl("http://localhost:1/hlyy/returnInfo_v2.jsp");
+            form.ShowDialog();
+            return form.resultXml;
+        }, out opened);
     }
 
     [Fact]
