@@ -469,14 +469,14 @@ namespace lornetec.HisInfoPostNet2
                 int startPos = 0;
                 String temp = null;
                 String temp1 = null;
-                // Any missing wrapper tag is opened before the entry and closed at the very end of
-                // the string, outside any existing content.
+                // Any missing wrapper tag is opened before the entry and closed after it, innermost
+                // first; when none exists they wrap the whole string.
                 if (pos1 < 0)
                 {
                     temp = "<root>";
                     temp1 = "</root>";
                     rootBuilder.Append(temp);
-                    rootEndBuilder.Append(temp1);
+                    rootEndBuilder.Insert(0, temp1);
                 }
                 else
                 {
@@ -488,7 +488,7 @@ namespace lornetec.HisInfoPostNet2
                     temp = "<message>";
                     temp1 = "</message>";
                     rootBuilder.Append(temp);
-                    rootEndBuilder.Append(temp1);
+                    rootEndBuilder.Insert(0, temp1);
                 }
                 else
                 {
@@ -500,7 +500,7 @@ namespace lornetec.HisInfoPostNet2
                     temp = "<infos>";
                     temp1 = "</infos>";
                     rootBuilder.Append(temp);
-                    rootEndBuilder.Append(temp1);
+                    rootEndBuilder.Insert(0, temp1);
                 }
                 else
                 {
@@ -516,10 +516,7 @@ namespace lornetec.HisInfoPostNet2
                     rootBuilder.Append("<info><info_id>dll</info_id><recipe_item_id></recipe_item_id><group_no></group_no><drug_id>dll</drug_id><drug_name>用户返回修改</drug_name><error_info>用户点击了修改处方</error_info><advice>停止在处方录入界面。</advice><source>用户操作</source><rt>0</rt><source_id/><severity>8</severity><message_id>0</message_id><type>用户操作</type><analysis_type></analysis_type><analysis_result_type></analysis_result_type></info>");
                 }
                 this.resultXmlStr = this.resultXmlStr.Insert(startPos, rootBuilder.ToString());
-                // The closing tags are appended after everything else, in the same order they were
-                // opened, so nesting is only correct when the tags were missing from the innermost
-                // outward.
-                this.resultXmlStr = this.resultXmlStr.Insert(this.resultXmlStr.Length, rootEndBuilder.ToString());
+                this.resultXmlStr = this.resultXmlStr.Insert(startPos == 0 ? this.resultXmlStr.Length : startPos + rootBuilder.Length, rootEndBuilder.ToString());
             }
         }
     }

@@ -113,7 +113,7 @@ namespace lornetec.HisInfoPostNet2 {
                     temp = "<root>";
                     temp1 = "</root>";
                     rootBuilder.Append(temp);
-                    rootEndBuilder.Append(temp1);
+                    rootEndBuilder.Insert(0, temp1);
                 } else {
                     temp = "<root>";
                     startPos = pos1 + temp.Length;
@@ -122,7 +122,7 @@ namespace lornetec.HisInfoPostNet2 {
                     temp = "<message>";
                     temp1 = "</message>";
                     rootBuilder.Append(temp);
-                    rootEndBuilder.Append(temp1);
+                    rootEndBuilder.Insert(0, temp1);
                 } else {
                     temp = "<message>";
                     startPos = pos2 + temp.Length;
@@ -131,14 +131,14 @@ namespace lornetec.HisInfoPostNet2 {
                     temp = "<infos>";
                     temp1 = "</infos>";
                     rootBuilder.Append(temp);
-                    rootEndBuilder.Append(temp1);
+                    rootEndBuilder.Insert(0, temp1);
                 } else {
                     temp = "<infos>";
                     startPos = pos3 + temp.Length;
                 }
                 rootBuilder.Append(info);
                 this.resultXml = this.resultXml.Insert(startPos, rootBuilder.ToString());
-                this.resultXml = this.resultXml.Insert(this.resultXml.Length, rootEndBuilder.ToString());
+                this.resultXml = this.resultXml.Insert(startPos == 0 ? this.resultXml.Length : startPos + rootBuilder.Length, rootEndBuilder.ToString());
             }
         }
 

@@ -174,22 +174,21 @@ namespace lornetec.HisInfoPostNet2
                     startStr = "<root>";
                     endStr = "</root>";
                     startStrBuilder.Append(startStr);
-                    endStrBuilder.Append(endStr);
+                    endStrBuilder.Insert(0, endStr);
                 }
                 else
                 {
                     startStr = "<root>";
                     insertLocation = location + startStr.Length;
                 }
-                // Each missing level adds its open tag here and its close tag at the end, so the
-                // appended closers come out in root, message, infos order, the reverse of correct
-                // nesting when more than one is missing.
+                // Each missing level adds its open tag here and its close tag in front of the
+                // others, so the closers come out innermost first.
                 if (locationMsg < 0)
                 {
                     startStr = "<message>";
                     endStr = "</message>";
                     startStrBuilder.Append(startStr);
-                    endStrBuilder.Append(endStr);
+                    endStrBuilder.Insert(0, endStr);
                 }
                 else
                 {
@@ -202,7 +201,7 @@ namespace lornetec.HisInfoPostNet2
                     startStr = "<infos>";
                     endStr = "</infos>";
                     startStrBuilder.Append(startStr);
-                    endStrBuilder.Append(endStr);
+                    endStrBuilder.Insert(0, endStr);
                 }
                 else
                 {
@@ -213,9 +212,8 @@ namespace lornetec.HisInfoPostNet2
                 startStrBuilder.Append(userReturnMsg);
 
                 this.resultXml = this.resultXml.Insert(insertLocation, startStrBuilder.ToString());
-                // The closing tags go at the very end of the document, after any existing closing
-                // tags.
-                this.resultXml = this.resultXml.Insert(this.resultXml.Length, endStrBuilder.ToString());
+                // The closing tags follow the added info, or end the document when they wrap it all.
+                this.resultXml = this.resultXml.Insert(insertLocation == 0 ? this.resultXml.Length : insertLocation + startStrBuilder.Length, endStrBuilder.ToString());
             }
         }
 

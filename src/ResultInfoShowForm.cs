@@ -170,7 +170,7 @@ namespace lornetec.HisInfoPostNet2
                 int location = this.resultXml.IndexOf("<root>");
                 // As in ResultInfoForm2, the insertion point is after the innermost existing tag
                 // of root, message and infos; missing levels are opened before the info and closed
-                // at the very end.
+                // after it, innermost first, or around the whole text when none exists.
                 int locationMsg = this.resultXml.IndexOf("<message>");
                 int locationInfos = this.resultXml.IndexOf("<infos>");
 
@@ -185,7 +185,7 @@ namespace lornetec.HisInfoPostNet2
                     startStr = "<root>";
                     endStr = "</root>";
                     startStrBuilder.Append(startStr);
-                    endStrBuilder.Append(endStr);
+                    endStrBuilder.Insert(0, endStr);
                 }
                 else
                 {
@@ -197,7 +197,7 @@ namespace lornetec.HisInfoPostNet2
                     startStr = "<message>";
                     endStr = "</message>";
                     startStrBuilder.Append(startStr);
-                    endStrBuilder.Append(endStr);
+                    endStrBuilder.Insert(0, endStr);
                 }
                 else
                 {
@@ -210,7 +210,7 @@ namespace lornetec.HisInfoPostNet2
                     startStr = "<infos>";
                     endStr = "</infos>";
                     startStrBuilder.Append(startStr);
-                    endStrBuilder.Append(endStr);
+                    endStrBuilder.Insert(0, endStr);
                 }
                 else
                 {
@@ -227,7 +227,7 @@ namespace lornetec.HisInfoPostNet2
                     startStrBuilder.Append("<info><info_id>dll</info_id><recipe_item_id></recipe_item_id><group_no></group_no><drug_id>dll</drug_id><drug_name>用户返回修改</drug_name><error_info>用户点击了修改处方</error_info><advice>停止在处方录入界面。</advice><source>用户操作</source><rt>0</rt><source_id/><severity>8</severity><message_id>0</message_id><type>用户操作</type><analysis_type></analysis_type><analysis_result_type></analysis_result_type></info>");
                 }
                 this.resultXml = this.resultXml.Insert(insertLocation, startStrBuilder.ToString());
-                this.resultXml = this.resultXml.Insert(this.resultXml.Length, endStrBuilder.ToString());
+                this.resultXml = this.resultXml.Insert(insertLocation == 0 ? this.resultXml.Length : insertLocation + startStrBuilder.Length, endStrBuilder.ToString());
             }
         }
 

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Windows.Forms;
+using System.Xml;
 using lornetec.HisInfoPostNet2;
 using Xunit;
 
@@ -27,6 +28,12 @@ public class DuplicateWarningTests
         Assert.False(ignoreEnabled);
         Assert.StartsWith("<root>\n<btnStatus>1</btnStatus><message><infos><info>\n<drug_no>dll</drug_no>", result);
         Assert.Contains("<drugName>用户返回修改</drugName>", result);
+
+        // With no message or infos in the answer, the ones added around the info close inside root.
+        result = Show("<root><btnStatus><![CDATA[]]></btnStatus><severity>8</severity></root>", dialog => StandIn.Click(dialog, "ModifyRecipe"));
+        XmlDocument modified = new XmlDocument();
+        modified.LoadXml(result);
+        Assert.Equal("用户返回修改", modified.SelectSingleNode("/root/message/infos/info/drugName").InnerText);
     }
 
     [Fact]
