@@ -35,8 +35,8 @@ using System.Threading;
         /// </summary>
         private static String dllVersion = "4.1.1";
         /// <summary>
-        /// Each dialog is created on first use, then kept and reused for the lifetime of this
-        /// instance.
+        /// Each dialog is built from its call's answer and dropped once that call has read it back,
+        /// so the next call builds its own.
         /// </summary>
         ResultInfoForm form = null;
         ResultInfoForm2 form2 = null;
@@ -190,8 +190,8 @@ using System.Threading;
                 cookie1 = GetCookieValue(response.Headers.Get("Set-Cookie"));
                 InternetSetCookie("http://" + response.ResponseUri.Authority, "JSESSIONID", cookie1);
 
-                // This overload always decodes the response as GBK, whatever charset was passed.
-                sr = new StreamReader(response.GetResponseStream(), System.Text.Encoding.GetEncoding("GBK"));
+                // Decoded with the charset the request named, as the engine answers in it.
+                sr = new StreamReader(response.GetResponseStream(), System.Text.Encoding.GetEncoding(charset));
                 result = sr.ReadToEnd();
 
                 sr.Close();
@@ -281,7 +281,7 @@ using System.Threading;
                 // from, rather than for the engine host.
                 InternetSetCookie(hlyyUrl, "JSESSIONID", cookie1);
 
-                // Decoded with the request charset, unlike the GBK decoding in the other overload.
+                // Decoded with the request charset, as in the other overload.
                 sr = new StreamReader(response.GetResponseStream(), System.Text.Encoding.GetEncoding(charset));
                 result = sr.ReadToEnd();
 
@@ -387,12 +387,12 @@ using System.Threading;
                 // are non-empty. Otherwise the response is returned unchanged and unlogged.
                 if ("1".Equals(isSuccess.Trim()) && !"".Equals(messageId.Trim()) && !"".Equals(severity.Trim()))
                 {
-                    // Only this exact declaration (double quotes, lowercase utf-8) is removed, and
-                    // it is removed before uppercasing. The uppercased copy requires upper-case
-                    // names in the XPath below. It also uppercases every value read from it,
-                    // including patientNo, presNo and the name.
+                    // Only this exact declaration (double quotes, lowercase utf-8) is removed. Only
+                    // the element tags are uppercased, so the XPath below needs upper-case names
+                    // while any declaration and the values, such as patientNo, presNo and the name,
+                    // keep their case.
                     string requestxml = xml.Replace("<?xml version=\"1.0\" encoding=\"utf-8\"?>", "");
-                    requestxml = requestxml.ToUpper();
+                    requestxml = Regex.Replace(requestxml, "</?[A-Za-z_][^>]*>", tag => tag.Value.ToUpper());
                     XmlDocument doc1 = new XmlDocument();
                     doc1.XmlResolver = null;
                     doc1.LoadXml(requestxml);
@@ -454,8 +454,7 @@ using System.Threading;
                     }
                     localhost += "returnInfo_v2.jsp?presNo=" + presNo + "&hospitalCode=" + localHospitalId + "&zoneId=" + zoneId + "&post_type=" + post_type + "&patientNo=" + patientNo + "&name=" + patientName + "&departId=" + departId + "&time=" + time;
                     write("resultUrl:" + localhost);
-                    // Double-checked lock, so one form is built per instance; later calls only
-                    // change its URL.
+                    // Double-checked lock, so one form is built per call.
                     if (form == null)
                     {
                         lock (this)
@@ -473,6 +472,7 @@ using System.Threading;
                     // resultXml instead of the engine response.
                     form.ShowDialog();
                     result = form.resultXml;
+                    form = null;
                 }
                 else
                 {
@@ -741,8 +741,7 @@ using System.Threading;
                         localhost = localhost + "&t=" + t;
                     }
                     write("弹框URL:" + localhost);
-                    // Same single-instance pattern as the other dialog; setUrl refreshes it before
-                    // each showing.
+                    // Same one-form-per-call pattern as the other dialog.
                     if (showForm == null)
                     {
                         lock (this)
@@ -759,6 +758,7 @@ using System.Threading;
                     // Modal; the caller receives resultXml in place of the engine response.
                     showForm.ShowDialog();
                     result = showForm.resultXml;
+                    showForm = null;
                 }
             }
             write("返回结果:" + result);
@@ -863,8 +863,7 @@ using System.Threading;
                             //门诊
                             patientName = rootsenddata.SelectSingleNode("//root//opt_patient//name").InnerText;
                         }
-                        // The constructor receives the values of the call that first creates this
-                        // form.
+                        // The constructor receives this call's patient and answer.
                         if (multipleForm == null)
                         {
                             lock (this)
@@ -880,6 +879,7 @@ using System.Threading;
                         multipleForm.ShowDialog();
                         // Returned and logged in place of the engine response.
                         result = multipleForm.resultXmlStr;
+                        multipleForm = null;
 
                         write("输出xml:" + result);
                         return result;

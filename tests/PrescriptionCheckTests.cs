@@ -1,7 +1,7 @@
 using System;
-using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Xml;
 using lornetec.HisInfoPostNet2;
 using Xunit;
 
@@ -12,14 +12,22 @@ public class PrescriptionCheckTests
     [Fact]
     public void LegacyCheckShowsWarningAndReturnsEngineAnswer()
     {
+        EngineHttpInterface engine = new EngineHttpInterface();
         Form opened;
         string answer = StandIn.Answering(dialog => dialog.Close(),
-            () => new EngineHttpInterface().postXml(StandIn.EngineUrl, StandIn.Request("legacy.xml"), "utf-8", false), out opened);
+            () => engine.postXml(StandIn.EngineUrl, StandIn.Request("legacy.xml"), "utf-8", false), out opened);
 
         Assert.IsType<ResultInfoForm>(opened);
         Assert.Equal("<root><isSuccess>1</isSuccess><btnStatus>2</btnStatus><message><infos><info><messageId>1</messageId>"
             + "<drugName>阿司匹林肠溶片</drugName><message>阿司匹林肠溶片与华法林钠片合用，出血风险增加</message>"
             + "<advice>合用时监测凝血指标</advice><severity>4</severity></info></infos></message></root>", answer);
+
+        // The next prescription on the same instance, with a lower-case number and an upper-case
+        // declaration, gets its own answer and keeps its values' case in the dialog's URL.
+        answer = StandIn.Answering(dialog => dialog.Close(), () => engine.postXml(StandIn.EngineUrl,
+            StandIn.Request("legacy.xml").Replace("R0001", "r0001").Replace("utf-8", "UTF-8").Replace("Y100", "Y002"), "utf-8", false), out opened);
+        Assert.Contains("<drugName>维生素C片</drugName>", answer);
+        Assert.StartsWith("resultUrl:" + StandIn.EngineUrl.Replace("engine", "returnInfo_v2.jsp?presNo=r0001&"), StandIn.LastLogged("resultUrl:"));
     }
 
     [Fact]
@@ -34,7 +42,7 @@ public class PrescriptionCheckTests
         Assert.Contains("<info><info_id>dll</info_id><recipe_item_id></recipe_item_id>", modified);
 
         string ignored = StandIn.Answering(dialog => StandIn.Click(dialog, "IgnoreRecipe"),
-            () => new EngineHttpInterface().postXml(StandIn.EngineUrl, StandIn.Request("outpatient.xml"), "utf-8", false, 1, StandIn.HlyyAddr, 3000), out opened);
+            () => engine.postXml(StandIn.EngineUrl, StandIn.Request("outpatient.xml"), "utf-8", false, 1, StandIn.HlyyAddr, 3000), out opened);
         Assert.Contains("<btnStatus>2</btnStatus>", ignored);
         Assert.DoesNotContain(ModifyInfo, ignored);
     }
@@ -42,14 +50,37 @@ public class PrescriptionCheckTests
     [Fact]
     public void InterventionDialogListsWarningsAndModifyRewritesAnswer()
     {
+        EngineHttpInterface engine = new EngineHttpInterface();
         Form opened;
         string answer = StandIn.Answering(dialog => StandIn.Click(dialog, "ModifyRecipe"),
-            () => new EngineHttpInterface().postMultipleXml(StandIn.EngineUrl, StandIn.Request("outpatient.xml"), "utf-8", false, 1, StandIn.HlyyAddr), out opened);
+            () => engine.postMultipleXml(StandIn.EngineUrl, StandIn.Request("outpatient.xml"), "utf-8", false, 1, StandIn.HlyyAddr), out opened);
 
         Assert.True(((MultipleForm)opened).IgnoreRecipe.Enabled);
         Assert.Contains("<btnStatus>1</btnStatus>", answer);
         Assert.Contains(ModifyInfo, answer);
         Assert.Contains("<drug_name>注射用头孢曲松钠</drug_name>", answer);
+
+        // The next patient on the same instance gets a dialog of its own.
+        answer = StandIn.Answering(dialog => StandIn.Click(dialog, "ModifyRecipe"),
+            () => engine.postMultipleXml(StandIn.EngineUrl, StandIn.Request("inpatient.xml"), "utf-8", false, 1, StandIn.HlyyAddr), out opened);
+        Assert.False(((MultipleForm)opened).IgnoreRecipe.Enabled);
+        Assert.Contains("<patient_id>P0003</patient_id>", answer);
+    }
+
+    [Fact]
+    public void ModifyClosesAddedWrappersInsideTheAnswer()
+    {
+        StandIn.FinalizeOldBrowsers();
+        string answer = "<root><btnStatus>2</btnStatus><base><source>门诊</source></base></root>";
+        Form[] dialogs = { new ResultInfoForm(answer), new ResultInfoShowForm(answer), new MultipleForm("", "", "", "", "", answer) };
+        foreach (Form dialog in dialogs)
+        {
+            dialog.GetType().GetMethod("ModifyRecipe_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, null });
+            XmlDocument modified = new XmlDocument();
+            modified.LoadXml((string)dialog.GetType().GetField(dialog is MultipleForm ? "resultXmlStr" : "resultXml").GetValue(dialog));
+            Assert.Equal(1, modified.SelectNodes("/root/message/infos/info").Count);
+            Assert.Equal("门诊", modified.SelectSingleNode("/root/base/source").InnerText);
+        }
     }
 
     [Fact]
@@ -62,8 +93,7 @@ public class PrescriptionCheckTests
         Assert.False(ignoreEnabled);
         Assert.Contains("<btnStatus>1</btnStatus>", answer);
         Assert.DoesNotContain(ModifyInfo, answer);
-        string log = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "hisInfopost.log"));
-        Assert.Contains("&preType=2&t=", log.Substring(log.LastIndexOf("弹框URL:")));
+        Assert.Contains("&preType=2&t=", StandIn.LastLogged("弹框URL:"));
 
         answer = StandIn.Answering(dialog => { ignoreEnabled = ((MultipleForm)dialog).IgnoreRecipe.Enabled; StandIn.Click(dialog, "IgnoreRecipe"); dialog.Close(); },
             () => new EngineHttpInterface().postMultipleXml(StandIn.EngineUrl, StandIn.Request("inpatient.xml"), "utf-8", false, 1, StandIn.HlyyAddr), out opened);

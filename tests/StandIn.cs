@@ -87,6 +87,15 @@ public static class StandIn
         GC.WaitForPendingFinalizers();
     }
 
+    /// <summary>
+    /// The library's last log line that starts with prefix, and what the log holds after it.
+    /// </summary>
+    public static string LastLogged(string prefix)
+    {
+        string log = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "hisInfopost.log"));
+        return log.Substring(log.LastIndexOf(prefix));
+    }
+
     public static void Click(Form dialog, string button)
     {
         ((Button)dialog.Controls.Find(button, true)[0]).PerformClick();

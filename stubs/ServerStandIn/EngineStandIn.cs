@@ -117,20 +117,17 @@ namespace ServerStandIn
             }
 
             string answer;
-            Encoding answerCharset = charset;
             if (baseNode != null)
             {
                 answer = "<root><btnStatus/>" + baseNode.OuterXml + "<message><infos>" + infos + "</infos></message></root>";
             }
             else
             {
-                // The legacy layout is read back as GBK whatever the request's charset.
-                answerCharset = Encoding.GetEncoding("GBK");
                 answer = "<root><isSuccess>1</isSuccess><btnStatus>2</btnStatus><message><infos>" + infos + "</infos></message></root>";
             }
-            byte[] bytes = answerCharset.GetBytes(answer);
+            byte[] bytes = charset.GetBytes(answer);
             response.AppendHeader("Set-Cookie", "JSESSIONID=" + Interlocked.Increment(ref sessionNumber) + "; Path=/");
-            response.ContentType = "text/xml; charset=" + answerCharset.WebName;
+            response.ContentType = "text/xml; charset=" + charset.WebName;
             response.ContentLength64 = bytes.Length;
             response.OutputStream.Write(bytes, 0, bytes.Length);
             response.Close();
