@@ -506,16 +506,16 @@ using System.Threading;
             
             if (requestUrl.EndsWith("/"))
             {
-                requestUrl = requestUrl + "/zlcx/data_detail.action?webHisId=" + hisDrugId;
+                requestUrl = requestUrl + "zlcx/data_detail.action?webHisId=" + hisDrugIdStr;
             }else{
-                requestUrl = requestUrl + "/zlcx/data_detail.action?webHisId=" + hisDrugId;
+                requestUrl = requestUrl + "/zlcx/data_detail.action?webHisId=" + hisDrugIdStr;
             }
             instructionForm.setUrl(requestUrl);
             if (instructionWindowByDialog)
             {
                 instructionForm.WindowState = FormWindowState.Maximized;
-                // Show returns at once; the window has no owner form.
-                instructionForm.Show();
+                // ShowDialog returns once the window is closed.
+                instructionForm.ShowDialog();
             }
             else
             {
@@ -545,17 +545,17 @@ using System.Threading;
 
             if (requestUrl.EndsWith("/"))
             {
-                requestUrl = requestUrl + "/zlcx/data_detail.action?webHisId=" + hisDrugId+"&hospitalCode="+zoneId;
+                requestUrl = requestUrl + "zlcx/data_detail.action?webHisId=" + hisDrugIdStr+"&hospitalCode="+zoneId;
             }
             else
             {
-                requestUrl = requestUrl + "/zlcx/data_detail.action?webHisId=" + hisDrugId + "&hospitalCode=" + zoneId;
+                requestUrl = requestUrl + "/zlcx/data_detail.action?webHisId=" + hisDrugIdStr + "&hospitalCode=" + zoneId;
             }
             instructionForm.setUrl(requestUrl);
             if (instructionWindowByDialog)
             {
                 instructionForm.WindowState = FormWindowState.Maximized;
-                instructionForm.Show();
+                instructionForm.ShowDialog();
             }
             else
             {
