@@ -7,6 +7,7 @@ using System.Net;
 using System.IO;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
+using System.Security;
 
 
 
@@ -65,27 +66,29 @@ namespace lornetec.HisInfoPostNet2
                 msgSend.WriteUshort((ushort)1);
 
                 msgSend.WriteBytes(msgBytes);
-                clientSocket.Send(msgSend.ToArray());
-                // The pause gives the server time to reply before the single Receive. That Receive
-                // may still return fewer bytes than the header or the body.
-                Thread.Sleep(300);
-
-                // The receive buffer is static and shared by every instance and by the heartbeat
-                // thread, so a login and a heartbeat receive can overwrite each other's data.
-                int returnBytes = clientSocket.Receive(result, 6, SocketFlags.None);
-                // Little-endian: bytes 0x2A,0x01 give 0x012A = 298.
-                ushort msgLength = (ushort)((result[1] << 8) | result[0]);
-                ushort messageId = (ushort)((result[3] << 8) | result[2]);
-                ushort messageVer = (ushort)((result[5] << 8) | result[4]);
-
-                // The check rejects a short header or a body longer than the 1024-byte buffer.
-                if (returnBytes < 6 || msgLength > result.Length)
+                string xmlMsg;
+                // The heartbeat thread sends and reads on the same socket and buffer, so a request
+                // and its reply are taken under one lock.
+                lock (this)
                 {
-                    throw new InvalidDataException("报文长度无效：" + msgLength);
+                    clientSocket.Send(msgSend.ToArray());
+                    // The pause gives the server time to reply before the reads.
+                    Thread.Sleep(300);
+
+                    int returnBytes = this.receiveFully(6);
+                    // Little-endian: bytes 0x2A,0x01 give 0x012A = 298.
+                    ushort msgLength = (ushort)((result[1] << 8) | result[0]);
+                    ushort messageId = (ushort)((result[3] << 8) | result[2]);
+                    ushort messageVer = (ushort)((result[5] << 8) | result[4]);
+
+                    // The check rejects a short header or a body longer than the 1024-byte buffer.
+                    if (returnBytes < 6 || msgLength > result.Length)
+                    {
+                        throw new InvalidDataException("报文长度无效：" + msgLength);
+                    }
+                    returnBytes = this.receiveFully(msgLength);
+                    xmlMsg = Encoding.UTF8.GetString(result, 0, returnBytes);
                 }
-                returnBytes = clientSocket.Receive(result, msgLength, SocketFlags.None);
-                // The reply is decoded as ASCII, so non-ASCII characters in the reply become '?'.
-                string xmlMsg = Encoding.ASCII.GetString(result, 0, returnBytes);
                 // NUL bytes are turned into spaces and trimmed before parsing.
                 xmlMsg = xmlMsg.Replace("\0", " ");
                 XmlDocument xmlDoc = new XmlDocument();
@@ -97,9 +100,9 @@ namespace lornetec.HisInfoPostNet2
                 this.client_id = newRoot.SelectSingleNode("//RegisterRsp//body//client_id").InnerText;
                 String result_code = newRoot.SelectSingleNode("//RegisterRsp//body//result_code").InnerText;
 
-                // Only one heartbeat thread is ever started per instance; after it ends, a later
-                // login does not start another.
-                if (this.heartBeatThread == null)
+                // One heartbeat thread runs per instance; once it has ended, a later login starts
+                // another.
+                if (this.heartBeatThread == null || !this.heartBeatThread.IsAlive)
                 {
                     heartBeatThread = new Thread(heartBeat);
                     heartBeatThread.IsBackground = true;
@@ -182,10 +185,9 @@ namespace lornetec.HisInfoPostNet2
         {
             try
             {
-                // The connection counts as alive only when a 1 µs read poll shows nothing readable
-                // and no bytes wait; a closed peer makes the socket readable with 0 available, so
-                // this returns false.
-                return !this.clientSocket.Poll(1, SelectMode.SelectRead) && this.clientSocket.Available == 0;
+                // The connection counts as dead only when a 1 µs read poll shows it readable with no
+                // bytes waiting, which is how a closed peer shows; waiting bytes keep it alive.
+                return !(this.clientSocket.Poll(1, SelectMode.SelectRead) && this.clientSocket.Available == 0);
             }
             catch (SocketException) { return false; }
             catch (ObjectDisposedException) { return false; }
@@ -205,8 +207,8 @@ namespace lornetec.HisInfoPostNet2
                 }
             }
 
-            // The loop stops at the first check that finds the socket closed, unreadable or
-            // readable with data waiting; errors inside the loop only clear connStatus.
+            // The loop stops at the first check that finds the socket closed by either side;
+            // errors inside the loop only clear connStatus.
             while (this.SocketConnected())
             {
                 try
@@ -226,20 +228,23 @@ namespace lornetec.HisInfoPostNet2
                     msgSend.WriteUshort((ushort)1);
                                     
                     msgSend.WriteBytes(msgBytes);
-                    clientSocket.Send(msgSend.ToArray());
-                    Thread.Sleep(1000);
-
-                    int returnBytes = clientSocket.Receive(result, 6, SocketFlags.None);
-                    ushort msgLength = (ushort)((result[1] << 8) | result[0]);
-                    ushort messageId = (ushort)((result[3] << 8) | result[2]);
-                    ushort messageVer = (ushort)((result[5] << 8) | result[4]);
-
-                    if (returnBytes < 6 || msgLength > result.Length)
+                    lock (this)
                     {
-                        throw new InvalidDataException("报文长度无效：" + msgLength);
+                        clientSocket.Send(msgSend.ToArray());
+                        Thread.Sleep(1000);
+
+                        int returnBytes = this.receiveFully(6);
+                        ushort msgLength = (ushort)((result[1] << 8) | result[0]);
+                        ushort messageId = (ushort)((result[3] << 8) | result[2]);
+                        ushort messageVer = (ushort)((result[5] << 8) | result[4]);
+
+                        if (returnBytes < 6 || msgLength > result.Length)
+                        {
+                            throw new InvalidDataException("报文长度无效：" + msgLength);
+                        }
+                        // The heartbeat reply body is read and discarded.
+                        returnBytes = this.receiveFully(msgLength);
                     }
-                    // The heartbeat reply body is read and discarded.
-                    returnBytes = clientSocket.Receive(result, msgLength, SocketFlags.None);
                 }
                 catch (Exception ex)
                 {
@@ -261,14 +266,31 @@ namespace lornetec.HisInfoPostNet2
             {
                 if (socket !=null)
                 {
-                    // Shutdown throws on a socket that never connected; the catch then skips
-                    // Close.
+                    // Shutdown throws on a socket that never connected or that the peer reset;
+                    // Close then runs in the finally.
                     socket.Shutdown(SocketShutdown.Both);
                     socket.Close();
                 }
 
             }
             catch (Exception ex) { this.connStatus = false; }
+            finally { if (socket != null) socket.Close(); }
+        }
+
+        /// <summary>
+        /// Reads count bytes into result, with as many Receives as the reply's TCP segments take;
+        /// fewer come back only when the server closes the connection.
+        /// </summary>
+        private int receiveFully(int count)
+        {
+            int returnBytes = 0;
+            int bytes = 1;
+            while (returnBytes < count && bytes > 0)
+            {
+                bytes = clientSocket.Receive(result, returnBytes, count - returnBytes, SocketFlags.None);
+                returnBytes += bytes;
+            }
+            return returnBytes;
         }
 
 
@@ -284,15 +306,14 @@ namespace lornetec.HisInfoPostNet2
         /// <returns></returns>
         private string getLoginXml(string organizationCode, string deptId, string inpatientArea, string groupId, string docId, string docName)
         {
-            // Values are put in by plain text replacement and not escaped, so a name holding '<'
-            // or '&' makes the request invalid XML.
+            // Values are escaped for XML as they are put in, so a name may hold '<' or '&'.
             string xmlReq = "<?xml version=\"1.0\" encoding=\"utf-8\"?><RegisterReq version=\"1.0\"><body><organization_code>%organizationCode</organization_code><dept_id>%deptId</dept_id><inpatient_area>%inpatientArea</inpatient_area><group_id>%groupId</group_id><user_id>%userId</user_id><user_name>%userName</user_name></body></RegisterReq>";
-            xmlReq = xmlReq.Replace("%organizationCode", organizationCode);
-            xmlReq = xmlReq.Replace("%deptId", deptId);
-            xmlReq = xmlReq.Replace("%inpatientArea", inpatientArea);
-            xmlReq = xmlReq.Replace("%groupId", groupId);
-            xmlReq = xmlReq.Replace("%userId", docId);
-            xmlReq = xmlReq.Replace("%userName", docName);
+            xmlReq = xmlReq.Replace("%organizationCode", SecurityElement.Escape(organizationCode));
+            xmlReq = xmlReq.Replace("%deptId", SecurityElement.Escape(deptId));
+            xmlReq = xmlReq.Replace("%inpatientArea", SecurityElement.Escape(inpatientArea));
+            xmlReq = xmlReq.Replace("%groupId", SecurityElement.Escape(groupId));
+            xmlReq = xmlReq.Replace("%userId", SecurityElement.Escape(docId));
+            xmlReq = xmlReq.Replace("%userName", SecurityElement.Escape(docName));
 
             return xmlReq;
         }
@@ -492,8 +513,9 @@ namespace lornetec.HisInfoPostNet2
             this.socketIp = serviceIp;
             this.socketPort = port;
             IPAddress ipAddress = IPAddress.Parse(serviceIp);
+            this.closeSocket(this.clientSocket);
             this.clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            // A new socket is made on every connect; the old one is replaced without being closed.
+            // A new socket is made on every connect; the old one is closed first.
             this.clientSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
             try
@@ -502,12 +524,12 @@ namespace lornetec.HisInfoPostNet2
                 this.connStatus = true;
                 return this.connStatus;
             }
-            catch (Exception ex) { this.connStatus = false; throw new Exception("连接服务器失败，host=" + serviceIp + "  port=" + port + " 原因：" + ex.Message); }
+            catch (Exception ex) { this.connStatus = false; this.closeSocket(this.clientSocket); throw new Exception("连接服务器失败，host=" + serviceIp + "  port=" + port + " 原因：" + ex.Message); }
         }
 
         private string start;
 
-        private static byte[] result = new byte[1024];
+        private byte[] result = new byte[1024];
 
         private string body;
 

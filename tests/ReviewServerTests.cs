@@ -1,3 +1,9 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using lornetec.HisInfoPostNet2;
 using ServerStandIn;
 using Xunit;
@@ -34,6 +40,51 @@ public class ReviewServerTests
 
         Assert.Equal("<UnregisterRsp><body><result_code>1</result_code></body></UnregisterRsp>", socket.loginOutClient());
         Assert.False(ReviewServerStandIn.Clients.ContainsKey(socket.client_id));
+
+        // Signing in again once the first heartbeat thread has ended starts another.
+        Thread.Sleep(6000);
+        TextWriter console = Console.Out;
+        StringWriter printed = new StringWriter();
+        Console.SetOut(printed);
+        try
+        {
+            SignIn(socket, StandIn.ReviewPort);
+            Thread.Sleep(1500);
+            Assert.Contains("review HeartbeatReq client_id=" + socket.client_id + " ", printed.ToString());
+        }
+        finally
+        {
+            Console.SetOut(console);
+            socket.loginOutClient();
+        }
+    }
+
+    [Fact]
+    public void SignInReadsAReplySentInSegments()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        byte[] reply = Encoding.UTF8.GetBytes("<RegisterRsp version=\"1.0\"><body><client_id>7</client_id><result_code>1</result_code><message>登录成功</message></body></RegisterRsp>");
+        Thread server = new Thread(() =>
+        {
+            using (TcpClient client = listener.AcceptTcpClient())
+            {
+                NetworkStream stream = client.GetStream();
+                stream.Read(new byte[1024], 0, 1024);
+                stream.Write(new byte[] { (byte)reply.Length, (byte)(reply.Length >> 8), 1, 0, 1, 0 }, 0, 6);
+                stream.Write(reply, 0, 20);
+                Thread.Sleep(600);
+                stream.Write(reply, 20, reply.Length - 20);
+            }
+        });
+        server.Start();
+
+        SocketInterface socket = new SocketInterface();
+        string answer = SignIn(socket, ((IPEndPoint)listener.LocalEndpoint).Port);
+        server.Join();
+        listener.Stop();
+        Assert.Equal(Encoding.UTF8.GetString(reply), answer);
+        Assert.Equal("7", socket.client_id);
     }
 
     [Fact]
