@@ -267,9 +267,8 @@ namespace lornetec.HisInfoPostNet2
                 if (socket !=null)
                 {
                     // Shutdown throws on a socket that never connected or that the peer reset;
-                    // Close then runs in the finally.
+                    // Close runs in the finally either way.
                     socket.Shutdown(SocketShutdown.Both);
-                    socket.Close();
                 }
 
             }
