@@ -241,14 +241,14 @@ namespace lornetec.HisInfoPostNet2
             this.webBrowser1.Location = new System.Drawing.Point(0, 0);
             this.webBrowser1.MinimumSize = new System.Drawing.Size(20, 20);
             this.webBrowser1.Name = "webBrowser1";
-            this.webBrowser1.Size = new System.Drawing.Size(0x32b, 0x1d8);
+            this.webBrowser1.Size = new System.Drawing.Size(811, 472);
             this.webBrowser1.TabIndex = 0;
 
             this.IgnoreRecipe.BackgroundImageLayout = ImageLayout.Zoom;
             this.IgnoreRecipe.Cursor = Cursors.Default;
-            this.IgnoreRecipe.Location = new System.Drawing.Point(0x1e9, 0x1ab);
+            this.IgnoreRecipe.Location = new System.Drawing.Point(489, 427);
             this.IgnoreRecipe.Name = "IgnoreRecipe";
-            this.IgnoreRecipe.Size = new System.Drawing.Size(0x61, 0x21);
+            this.IgnoreRecipe.Size = new System.Drawing.Size(97, 33);
             this.IgnoreRecipe.TabIndex = 2;
             this.IgnoreRecipe.Text = "忽略处方";
             this.IgnoreRecipe.UseVisualStyleBackColor = true;
@@ -257,9 +257,9 @@ namespace lornetec.HisInfoPostNet2
             if (severity8) {
               this.IgnoreRecipe.Enabled = false;
             }
-            this.ModifyRecipe.Location = new System.Drawing.Point(0x11f, 0x1ab);
+            this.ModifyRecipe.Location = new System.Drawing.Point(287, 427);
             this.ModifyRecipe.Name = "ModifyRecipe";
-            this.ModifyRecipe.Size = new System.Drawing.Size(0x69, 0x21);
+            this.ModifyRecipe.Size = new System.Drawing.Size(105, 33);
             this.ModifyRecipe.TabIndex = 3;
             this.ModifyRecipe.Text = "修改处方";
             this.ModifyRecipe.UseVisualStyleBackColor = true;
@@ -268,7 +268,7 @@ namespace lornetec.HisInfoPostNet2
 
             base.AutoScaleDimensions = new System.Drawing.SizeF(6F, 12F);
             base.AutoScaleMode = AutoScaleMode.Font;
-            base.ClientSize = new System.Drawing.Size(0x32b, 0x1d8);
+            base.ClientSize = new System.Drawing.Size(811, 472);
             base.Controls.Add(this.IgnoreRecipe);
             base.Controls.Add(this.ModifyRecipe);
             base.Controls.Add(this.webBrowser1);

@@ -175,7 +175,7 @@ namespace lornetec.HisInfoPostNet2 {
             this.webBrowser.MinimumSize = new System.Drawing.Size(20, 20);
             this.webBrowser.Name = "webBrowser";
             this.webBrowser.ScriptErrorsSuppressed = true;
-            this.webBrowser.Size = new System.Drawing.Size(0x2b0, 0x1b5);
+            this.webBrowser.Size = new System.Drawing.Size(688, 437);
             this.webBrowser.TabIndex = 0;
             this.webBrowser.WebBrowserShortcutsEnabled = false;
             this.webBrowser.DocumentCompleted += this.webBrowser_DocumentCompleted;
@@ -183,12 +183,12 @@ namespace lornetec.HisInfoPostNet2 {
             this.panel2.Dock = System.Windows.Forms.DockStyle.Fill;
             this.panel2.Location = new System.Drawing.Point(0, 0);
             this.panel2.Name = "panel2";
-            this.panel2.Size = new System.Drawing.Size(0x2B0, 0x1B5);
+            this.panel2.Size = new System.Drawing.Size(688, 437);
             this.panel2.TabIndex = 2;
             base.AutoScaleDimensions = new SizeF(6F, 12F);
             base.AutoScaleMode = AutoScaleMode.Font;
             this.BackColor = System.Drawing.SystemColors.ControlDark;
-            base.ClientSize = new System.Drawing.Size(0x2B0, 0x1B5);
+            base.ClientSize = new System.Drawing.Size(688, 437);
             base.Controls.Add(this.panel2);
             base.Icon = (Icon)manager.GetObject("$this.Icon");
             base.KeyPreview = true;
