@@ -62,8 +62,8 @@ namespace lornetec.HisInfoPostNet2
                 
                 ushort length = (ushort)msgBytes.Length;
                 msgSend.WriteUshort(length);
-                msgSend.WriteUshort((ushort)1);
-                msgSend.WriteUshort((ushort)1);
+                msgSend.WriteUshort(1);
+                msgSend.WriteUshort(1);
 
                 msgSend.WriteBytes(msgBytes);
                 string xmlMsg;
@@ -77,17 +77,17 @@ namespace lornetec.HisInfoPostNet2
 
                     int returnBytes = this.receiveFully(6);
                     // Little-endian: bytes 0x2A,0x01 give 0x012A = 298.
-                    ushort msgLength = (ushort)((result[1] << 8) | result[0]);
-                    ushort messageId = (ushort)((result[3] << 8) | result[2]);
-                    ushort messageVer = (ushort)((result[5] << 8) | result[4]);
+                    ushort msgLength = (ushort)((receiveBuffer[1] << 8) | receiveBuffer[0]);
+                    ushort messageId = (ushort)((receiveBuffer[3] << 8) | receiveBuffer[2]);
+                    ushort messageVer = (ushort)((receiveBuffer[5] << 8) | receiveBuffer[4]);
 
                     // The check rejects a short header or a body longer than the 1024-byte buffer.
-                    if (returnBytes < 6 || msgLength > result.Length)
+                    if (returnBytes < 6 || msgLength > receiveBuffer.Length)
                     {
                         throw new InvalidDataException("报文长度无效：" + msgLength);
                     }
                     returnBytes = this.receiveFully(msgLength);
-                    xmlMsg = Encoding.UTF8.GetString(result, 0, returnBytes);
+                    xmlMsg = Encoding.UTF8.GetString(receiveBuffer, 0, returnBytes);
                 }
                 // NUL bytes are turned into spaces and trimmed before parsing.
                 xmlMsg = xmlMsg.Replace("\0", " ");
@@ -162,8 +162,8 @@ namespace lornetec.HisInfoPostNet2
                 
                 ushort length = (ushort)msgBytes.Length;
                 msgSend.WriteUshort(length);
-                msgSend.WriteUshort((ushort)2);
-                msgSend.WriteUshort((ushort)1);
+                msgSend.WriteUshort(2);
+                msgSend.WriteUshort(1);
 
                 msgSend.WriteBytes(msgBytes);
                 clientSocket.Send(msgSend.ToArray());
@@ -224,8 +224,8 @@ namespace lornetec.HisInfoPostNet2
                     
                     ushort length = (ushort)msgBytes.Length;
                     msgSend.WriteUshort(length);
-                    msgSend.WriteUshort((ushort)4);
-                    msgSend.WriteUshort((ushort)1);
+                    msgSend.WriteUshort(4);
+                    msgSend.WriteUshort(1);
                                     
                     msgSend.WriteBytes(msgBytes);
                     lock (this)
@@ -234,11 +234,11 @@ namespace lornetec.HisInfoPostNet2
                         Thread.Sleep(1000);
 
                         int returnBytes = this.receiveFully(6);
-                        ushort msgLength = (ushort)((result[1] << 8) | result[0]);
-                        ushort messageId = (ushort)((result[3] << 8) | result[2]);
-                        ushort messageVer = (ushort)((result[5] << 8) | result[4]);
+                        ushort msgLength = (ushort)((receiveBuffer[1] << 8) | receiveBuffer[0]);
+                        ushort messageId = (ushort)((receiveBuffer[3] << 8) | receiveBuffer[2]);
+                        ushort messageVer = (ushort)((receiveBuffer[5] << 8) | receiveBuffer[4]);
 
-                        if (returnBytes < 6 || msgLength > result.Length)
+                        if (returnBytes < 6 || msgLength > receiveBuffer.Length)
                         {
                             throw new InvalidDataException("报文长度无效：" + msgLength);
                         }
@@ -277,8 +277,8 @@ namespace lornetec.HisInfoPostNet2
         }
 
         /// <summary>
-        /// Reads count bytes into result, with as many Receives as the reply's TCP segments take;
-        /// fewer come back only when the server closes the connection.
+        /// Reads count bytes into receiveBuffer, with as many Receives as the reply's TCP segments
+        /// take; fewer come back only when the server closes the connection.
         /// </summary>
         private int receiveFully(int count)
         {
@@ -286,7 +286,7 @@ namespace lornetec.HisInfoPostNet2
             int bytes = 1;
             while (returnBytes < count && bytes > 0)
             {
-                bytes = clientSocket.Receive(result, returnBytes, count - returnBytes, SocketFlags.None);
+                bytes = clientSocket.Receive(receiveBuffer, returnBytes, count - returnBytes, SocketFlags.None);
                 returnBytes += bytes;
             }
             return returnBytes;
@@ -528,7 +528,7 @@ namespace lornetec.HisInfoPostNet2
 
         private string start;
 
-        private byte[] result = new byte[1024];
+        private byte[] receiveBuffer = new byte[1024];
 
         private string body;
 
