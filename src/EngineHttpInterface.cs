@@ -186,9 +186,8 @@ using System.Threading;
                 //获取返回内容
                 response = (HttpWebResponse)request.GetResponse();
 
-                String cookie1;
-                cookie1 = GetCookieValue(response.Headers.Get("Set-Cookie"));
-                InternetSetCookie("http://" + response.ResponseUri.Authority, "JSESSIONID", cookie1);
+                String sessionId = GetCookieValue(response.Headers.Get("Set-Cookie"));
+                InternetSetCookie("http://" + response.ResponseUri.Authority, "JSESSIONID", sessionId);
 
                 // Decoded with the charset the request named, as the engine answers in it.
                 sr = new StreamReader(response.GetResponseStream(), System.Text.Encoding.GetEncoding(charset));
@@ -275,11 +274,10 @@ using System.Threading;
                 //获取返回内容
                 response = (HttpWebResponse)request.GetResponse();
 
-                String cookie1;
-                cookie1 = GetCookieValue(response.Headers.Get("Set-Cookie"));
+                String sessionId = GetCookieValue(response.Headers.Get("Set-Cookie"));
                 // The session cookie is registered for hlyyUrl, the address the dialog pages load
                 // from, rather than for the engine host.
-                InternetSetCookie(hlyyUrl, "JSESSIONID", cookie1);
+                InternetSetCookie(hlyyUrl, "JSESSIONID", sessionId);
 
                 // Decoded with the request charset, as in the other overload.
                 sr = new StreamReader(response.GetResponseStream(), System.Text.Encoding.GetEncoding(charset));
@@ -349,7 +347,6 @@ using System.Threading;
                 throw new Exception("调用合理用药引擎异常 ，请检查服务接入状态!");
             }
             string presNo = "";
-            string senddata = xml;
             // With silence set, the response is returned as received, with no parsing and no
             // dialog.
             if (!silence)
@@ -402,7 +399,7 @@ using System.Threading;
                     presNo = rootsenddata.SelectSingleNode("//ROOT//PATIENT//PRESNO").InnerText;
                     // Checked against the original-case XML. IndexOf > 0 ignores a match at
                     // position 0, which cannot occur once a root element comes first.
-                    if (senddata.IndexOf("<presNo>Z0</presNo>") > 0 || senddata.IndexOf("<presNo><![CDATA[Z0]]></presNo>") > 0)
+                    if (xml.IndexOf("<presNo>Z0</presNo>") > 0 || xml.IndexOf("<presNo><![CDATA[Z0]]></presNo>") > 0)
                     {
                         // Substring throws when presDateTime has fewer than 10 characters.
                         // Example: patientNo "P01" gives "ZP01" followed by the first ten
@@ -435,25 +432,25 @@ using System.Threading;
                     // surrounding whitespace is kept verbatim. Example: "<departId>D7</departId>"
                     // gives "D7". Without "</departId>" the length comes out negative and departId
                     // stays "".
-                    int patientIndex = senddata.IndexOf("<departId>") + ("<departId>").Length;
-                    int patientEndIndex = senddata.IndexOf("</departId>") - patientIndex;
-                    if (patientEndIndex >= 0)
+                    int departIdStart = xml.IndexOf("<departId>") + ("<departId>").Length;
+                    int departIdLength = xml.IndexOf("</departId>") - departIdStart;
+                    if (departIdLength >= 0)
                     {
-                        departId = senddata.Substring(patientIndex, patientEndIndex);
+                        departId = xml.Substring(departIdStart, departIdLength);
                     }
                     // Sortable local format "yyyy-MM-ddTHH:mm:ss" with no zone.
                     String time = DateTime.Now.ToString("s");
-                    String localhost = serverAddr;
+                    String resultUrl = serverAddr;
                     if (serverAddr.IndexOf("engine") > 0)
                     {
-                        localhost = serverAddr.Substring(0, serverAddr.IndexOf("engine") - 1);
+                        resultUrl = serverAddr.Substring(0, serverAddr.IndexOf("engine") - 1);
                     }
-                    if (!localhost.EndsWith("/"))
+                    if (!resultUrl.EndsWith("/"))
                     {
-                        localhost += "/";
+                        resultUrl += "/";
                     }
-                    localhost += "returnInfo_v2.jsp?presNo=" + presNo + "&hospitalCode=" + localHospitalId + "&zoneId=" + zoneId + "&post_type=" + post_type + "&patientNo=" + patientNo + "&name=" + patientName + "&departId=" + departId + "&time=" + time;
-                    write("resultUrl:" + localhost);
+                    resultUrl += "returnInfo_v2.jsp?presNo=" + presNo + "&hospitalCode=" + localHospitalId + "&zoneId=" + zoneId + "&post_type=" + post_type + "&patientNo=" + patientNo + "&name=" + patientName + "&departId=" + departId + "&time=" + time;
+                    write("resultUrl:" + resultUrl);
                     // Double-checked lock, so one form is built per call.
                     if (form == null)
                     {
@@ -467,7 +464,7 @@ using System.Threading;
                             }
                         }
                     }
-                    form.setUrl(localhost);
+                    form.setUrl(resultUrl);
                     // Modal, so this blocks until the dialog closes. The caller then receives
                     // resultXml instead of the engine response.
                     form.ShowDialog();
@@ -499,8 +496,7 @@ using System.Threading;
             // Width and Height become the restored size, because the window is shown maximized.
             instructionForm.Width = this.instructionWindowWeight;
             instructionForm.Height = this.instructionWindowHeight;
-            String hisDrugIdStr = "";
-            hisDrugIdStr = Uri.EscapeUriString(hisDrugId);
+            String hisDrugIdStr = Uri.EscapeUriString(hisDrugId);
             String requestUrl = serverAddr;
           
             
@@ -538,8 +534,7 @@ using System.Threading;
             instructionForm.StartPosition = FormStartPosition.CenterParent;
             instructionForm.Width = this.instructionWindowWeight;
             instructionForm.Height = this.instructionWindowHeight;
-            String hisDrugIdStr = "";
-            hisDrugIdStr = Uri.EscapeUriString(hisDrugId);
+            String hisDrugIdStr = Uri.EscapeUriString(hisDrugId);
             String requestUrl = serverAddr;
 
 
@@ -644,12 +639,11 @@ using System.Threading;
                 if (!"".Equals(messageId.Trim()) && !"".Equals(severity.Trim()))
                 {
                     string presNo="";
-                    string senddata = xml;
                     XmlDocument doc1 = new XmlDocument();
                     doc1.XmlResolver = null;
                     // Parsed with its original case, so lower-case element names are required. A
                     // missing node from here on throws out of postXml without being wrapped.
-                    doc1.LoadXml(senddata);
+                    doc1.LoadXml(xml);
                     XmlElement rootsenddata = doc1.DocumentElement;
                     XmlNode sourceNode = rootsenddata.SelectSingleNode("//root//base//source");
                     String patientNo = rootsenddata.SelectSingleNode("//root//base//patient_id").InnerText;
@@ -667,7 +661,7 @@ using System.Threading;
                         XmlNodeList list = rootsenddata.SelectNodes("//root//orders//medical_order_item//order_time");
                         // default(DateTime) marks "no time yet". The loop keeps the latest
                         // parsable order_time and skips blank or unparsable ones.
-                        DateTime pmid = new DateTime();
+                        DateTime latestOrderTime = new DateTime();
                         foreach (XmlNode i in list)
                         {
                             String orderTime = i.InnerText;
@@ -678,14 +672,14 @@ using System.Threading;
                             try
                             {
                                 DateTime dt = System.Convert.ToDateTime(i.InnerText);
-                                if (pmid == new DateTime())
+                                if (latestOrderTime == new DateTime())
                                 {
-                                    pmid = dt;
+                                    latestOrderTime = dt;
                                     continue;
                                 }
-                                if (pmid.CompareTo(dt) < 0)
+                                if (latestOrderTime.CompareTo(dt) < 0)
                                 {
-                                    pmid = dt;
+                                    latestOrderTime = dt;
                                     continue;
                                 }
                                 
@@ -695,16 +689,16 @@ using System.Threading;
                                 continue;
                             }
                         }
-                        if (pmid == new DateTime())
+                        if (latestOrderTime == new DateTime())
                         {
                             // Falls back to the current time when no order_time could be parsed.
-                            pmid = DateTime.Now;
+                            latestOrderTime = DateTime.Now;
                         }
                         // The epoch converted to local time, so the subtraction gives Unix
-                        // milliseconds at local midnight of pmid's date. Example in UTC+8: the day
-                        // after the epoch gives 86,400,000 − 28,800,000 = 57,600,000.
-                        DateTime UTCStartTime = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1, 0, 0, 0, 0));
-                        long current = (long)System.Math.Round((pmid.Date - UTCStartTime).TotalMilliseconds, MidpointRounding.AwayFromZero);
+                        // milliseconds at local midnight of latestOrderTime's date. Example in
+                        // UTC+8: the day after the epoch gives 86,400,000 − 28,800,000 = 57,600,000.
+                        DateTime localEpoch = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1, 0, 0, 0, 0));
+                        long current = (long)System.Math.Round((latestOrderTime.Date - localEpoch).TotalMilliseconds, MidpointRounding.AwayFromZero);
                         t = current + "";
                         // For inpatients the prescription number is "Z" plus the patient id.
                         presNo = "Z"+patientNo;
@@ -724,23 +718,23 @@ using System.Threading;
                     String localHospitalId = rootsenddata.SelectSingleNode("//root//base//hospital_code").InnerText;
 
                     String time = DateTime.Now.ToString("s");
-                    String localhost = hlyyAddr;
+                    String resultUrl = hlyyAddr;
                     
                     
-                    if (!localhost.EndsWith("/"))
+                    if (!resultUrl.EndsWith("/"))
                     {
-                        localhost += "/";
+                        resultUrl += "/";
                     }
                     // Adds method=1 and preType (2 for inpatient, 1 for outpatient); t is added
                     // only for inpatients.
-                    localhost += "returnInfo_v2.jsp?presNo=" + presNo + "&hospitalCode=" + localHospitalId 
+                    resultUrl += "returnInfo_v2.jsp?presNo=" + presNo + "&hospitalCode=" + localHospitalId 
                         + "&post_type=" + post_type + "&patientNo=" + patientNo+ "&name=" + patientName + "&departId=" + departId
                         + "&method=1&time=" + time+"&preType=" +preType ;
                     if (!string.IsNullOrEmpty(t))
                     {
-                        localhost = localhost + "&t=" + t;
+                        resultUrl = resultUrl + "&t=" + t;
                     }
-                    write("弹框URL:" + localhost);
+                    write("弹框URL:" + resultUrl);
                     // Same one-form-per-call pattern as the other dialog.
                     if (showForm == null)
                     {
@@ -754,7 +748,7 @@ using System.Threading;
                             }
                         }
                     }
-                    showForm.setUrl(localhost);
+                    showForm.setUrl(resultUrl);
                     // Modal; the caller receives resultXml in place of the engine response.
                     showForm.ShowDialog();
                     result = showForm.resultXml;
@@ -842,10 +836,9 @@ using System.Threading;
                     catch { }
                     if (!"".Equals(messageId.Trim()) && !"".Equals(severity.Trim()))
                     {
-                        String senddata = xml;
                         XmlDocument doc1 = new XmlDocument();
                         doc1.XmlResolver = null;
-                        doc1.LoadXml(senddata);
+                        doc1.LoadXml(xml);
                         XmlElement rootsenddata = doc1.DocumentElement;
                         XmlNode sourceNode = rootsenddata.SelectSingleNode("//root//base//source");
                         String patientNo = rootsenddata.SelectSingleNode("//root//base//patient_id").InnerText;
@@ -905,8 +898,8 @@ using System.Threading;
         /// </summary>
         public void write(String msg)
         {
-            String iniFilePath = Path.GetDirectoryName(Application.ExecutablePath); ;
-            StreamWriter writer = File.AppendText(iniFilePath + "/hisInfopost.log");
+            String logDirectory = Path.GetDirectoryName(Application.ExecutablePath);
+            StreamWriter writer = File.AppendText(logDirectory + "/hisInfopost.log");
             writer.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + msg);
             writer.Close();
             writer.Dispose();
