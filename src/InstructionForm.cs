@@ -40,7 +40,7 @@ namespace lornetec.HisInfoPostNet2
         }
 
 
-        private void Form2_KeyPress(object sender, System.Windows.Forms.KeyEventArgs e)
+        private void InstructionForm_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Escape)
             {
@@ -127,7 +127,7 @@ namespace lornetec.HisInfoPostNet2
             this.KeyPreview = true;
             this.Name = "InstructionForm";
             this.Text = "说明书查看";
-            this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.Form2_KeyPress);
+            this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.InstructionForm_KeyDown);
             this.Load += new System.EventHandler(this.InstructionForm_Load);
             this.panel1.ResumeLayout(false);
             this.ResumeLayout(false);

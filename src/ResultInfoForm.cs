@@ -48,7 +48,7 @@ namespace lornetec.HisInfoPostNet2 {
         private void ResultInfoForm_FormClosing(object sender, FormClosingEventArgs e) {
         }
 
-        private void Form2_KeyPress(object sender, KeyEventArgs e) {
+        private void ResultInfoForm_KeyDown(object sender, KeyEventArgs e) {
             if (e.KeyCode == Keys.Escape) {
                 this.Close();
             }
@@ -194,7 +194,7 @@ namespace lornetec.HisInfoPostNet2 {
             base.KeyPreview = true;
             base.Name = "ResultInfoForm";
             this.Text = "用药警示信息";
-            base.KeyDown += this.Form2_KeyPress;
+            base.KeyDown += this.ResultInfoForm_KeyDown;
             base.FormClosing += this.ResultInfoForm_FormClosing;
             base.FormClosed += this.ResultInfoForm_FormClosed;
             base.Load += new System.EventHandler(this.ResultInfoForm_Load);

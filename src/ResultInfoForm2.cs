@@ -85,11 +85,11 @@ namespace lornetec.HisInfoPostNet2
             }
         }
 
-        private void ResultInfoForm_FormClosing(object sender, FormClosingEventArgs e)
+        private void ResultInfoForm2_FormClosing(object sender, FormClosingEventArgs e)
         {
         }
 
-        private void Form2_KeyPress(object sender, KeyEventArgs e)
+        private void ResultInfoForm2_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Escape)
             {
@@ -109,21 +109,21 @@ namespace lornetec.HisInfoPostNet2
             if (objDoc != null)
             {
 
-                HtmlElementCollection elits = objDoc.GetElementsByTagName("input");
-                if (elits != null && elits.Count > 0)
+                HtmlElementCollection inputs = objDoc.GetElementsByTagName("input");
+                if (inputs != null && inputs.Count > 0)
                 {
-                    foreach (HtmlElement elit in elits)
+                    foreach (HtmlElement input in inputs)
                     {
-                        String itemHtml = elit.OuterHtml;
+                        String itemHtml = input.OuterHtml;
                         // The return marker is tested first, so an input whose markup holds both
                         // markers counts as modify.
                         if (itemHtml.Contains(ABOUT_RETURN_STR))
                         {
-                            elit.Click += new HtmlElementEventHandler(this.ModifyRecipe_Click);
+                            input.Click += new HtmlElementEventHandler(this.ModifyRecipe_Click);
                         }
                         else if (itemHtml.Contains(ABOUT_COMMIT_STR))
                         {
-                            elit.Click += new HtmlElementEventHandler(this.IgnoreRecipe_Click);
+                            input.Click += new HtmlElementEventHandler(this.IgnoreRecipe_Click);
                         }
                     }
                 }
@@ -217,7 +217,7 @@ namespace lornetec.HisInfoPostNet2
             }
         }
 
-        private void ResultInfoForm_FormClosed(object sender, FormClosedEventArgs e)
+        private void ResultInfoForm2_FormClosed(object sender, FormClosedEventArgs e)
         {
             if (e.CloseReason == CloseReason.UserClosing)
             {
@@ -228,7 +228,7 @@ namespace lornetec.HisInfoPostNet2
             }
         }
 
-        private void ResultInfoForm_Load(object sender, EventArgs e)
+        private void ResultInfoForm2_Load(object sender, EventArgs e)
         {
         }
 
@@ -328,10 +328,10 @@ namespace lornetec.HisInfoPostNet2
             this.KeyPreview = true;
             this.Name = "ResultInfoForm2";
             this.Text = "用药警示信息";
-            this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.Form2_KeyPress);
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.ResultInfoForm_FormClosing);
-            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.ResultInfoForm_FormClosed);
-            this.Load += new System.EventHandler(this.ResultInfoForm_Load);
+            this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.ResultInfoForm2_KeyDown);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.ResultInfoForm2_FormClosing);
+            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.ResultInfoForm2_FormClosed);
+            this.Load += new System.EventHandler(this.ResultInfoForm2_Load);
             this.panel2.ResumeLayout(false);
             this.ResumeLayout(false);
 
