@@ -43,8 +43,7 @@ namespace lornetec.HisInfoPostNet2
             // This must run after severity8 is computed, because the flag decides whether the
             // ignore button starts disabled.
             this.InitializeComponent(this.severity8);
-            string htmlContent = "";
-            htmlContent = this.initHtml();
+            string htmlContent = this.initHtml();
             htmlContent = htmlContent.Replace("[patientid]", WebUtility.HtmlEncode(patientNo));
             htmlContent = htmlContent.Replace("[name]", WebUtility.HtmlEncode(name));
             htmlContent = htmlContent.Replace("[eventNo]", WebUtility.HtmlEncode(eventNo));
@@ -301,17 +300,17 @@ namespace lornetec.HisInfoPostNet2
             e.Cancel = true;
         }
 
-        public static string FindHref(HtmlDocument dcoument)
+        public static string FindHref(HtmlDocument document)
         {
             string str = null;
-            HtmlElement activeElement = dcoument.ActiveElement;
+            HtmlElement activeElement = document.ActiveElement;
             // A DIV with an id is treated as hosting a frame of that name, and the search
             // continues inside that frame's document.
             if (activeElement.TagName.IndexOf("DIV", StringComparison.CurrentCultureIgnoreCase) > -1)
             {
                 if (!string.IsNullOrEmpty(activeElement.Id))
                 {
-                    HtmlWindow window = dcoument.Window.Frames[activeElement.Id];
+                    HtmlWindow window = document.Window.Frames[activeElement.Id];
                     str = MultipleForm.FindHref(window.Document);
                 }
             }

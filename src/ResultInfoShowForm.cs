@@ -110,19 +110,19 @@ namespace lornetec.HisInfoPostNet2
             HtmlDocument objDoc = objWebBrowser.Document;
             if (objDoc != null)
             {
-                HtmlElementCollection elits = objDoc.GetElementsByTagName("input");
-                if (elits != null && elits.Count > 0)
+                HtmlElementCollection inputs = objDoc.GetElementsByTagName("input");
+                if (inputs != null && inputs.Count > 0)
                 {
-                    foreach (HtmlElement elit in elits)
+                    foreach (HtmlElement input in inputs)
                     {
-                        String itemHtml = elit.OuterHtml;
+                        String itemHtml = input.OuterHtml;
                         if (itemHtml.Contains(ABOUT_RETURN_STR))
                         {
-                            elit.Click += new HtmlElementEventHandler(this.ModifyRecipe_Click);
+                            input.Click += new HtmlElementEventHandler(this.ModifyRecipe_Click);
                         }
                         else if (itemHtml.Contains(ABOUT_COMMIT_STR))
                         {
-                            elit.Click += new HtmlElementEventHandler(this.IgnoreRecipe_Click);
+                            input.Click += new HtmlElementEventHandler(this.IgnoreRecipe_Click);
                         }
                     }
                 }
